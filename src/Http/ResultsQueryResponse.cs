@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.CodeDom.Compiler;
+using Newtonsoft.Json;
+
+namespace NationalInstruments.Skyline.TestMonitor.Http {
+    /// <summary>
+    /// The paginated query results
+    /// </summary>
+    [GeneratedCode("niwsamqp-swagger-codegen", "1.1.0")]
+    public partial class ResultsQueryResponse {
+        /// <summary>
+        /// The test result responses
+        /// </summary>
+        [JsonProperty(PropertyName = "results", Required = Required.Always)]
+        public List<TestResultResponseObject> Results { get; set; }
+        /// <summary>
+        /// The total count of test results that match the query.
+        /// </summary>
+        [JsonProperty(PropertyName = "totalCount", Required = Required.Always)]
+        public int TotalCount { get; set; }
+    }
+}
