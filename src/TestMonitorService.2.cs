@@ -2,7 +2,6 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.MessageBus.MessageSerializers;
 using NationalInstruments.Skyline.SkylineMessageLibrary;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages;
 using NationalInstruments.Skyline.SkylineUtilities;

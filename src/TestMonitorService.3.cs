@@ -11,9 +11,6 @@ using NationalInstruments.Skyline.TestMonitor.Model;
 
 namespace NationalInstruments.Skyline.TestMonitor
 {
-    [Export(typeof(ManagedServiceBase))]
-    [ExportMetadata("ServiceName", "TestMonitor")]
-    [ExportMetadata("Option", "-tm")]
     public partial class TestMonitorService : ManagedServiceBase
     {
         /// <summary>

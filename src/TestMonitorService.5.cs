@@ -10,7 +10,6 @@ using NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.TestMonitor.Model;
 using ErrorEntry = NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages.ErrorEntry;
-using Operator = NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages.Operator;
 using Status = NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages.Status;
 
 namespace NationalInstruments.Skyline.TestMonitor
@@ -426,42 +425,42 @@ namespace NationalInstruments.Skyline.TestMonitor
                 switch (definition?.Field)
                 {
                     case StepField.Name:
-                        builders.Add(this.BuildSortDefinition(t => t.Name, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.Name, definition.OrderByDescending));
                         break;
                     case StepField.StepType:
-                        builders.Add(this.BuildSortDefinition(t => t.StepType, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.StepType, definition.OrderByDescending));
                         break;
                     case StepField.Id:
-                        builders.Add(this.BuildSortDefinition(t => t.Id, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.Id, definition.OrderByDescending));
                         break;
                     case StepField.StepId:
-                        builders.Add(this.BuildSortDefinition(t => t.StepId, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.StepId, definition.OrderByDescending));
                         break;
                     case StepField.ParentId:
-                        builders.Add(this.BuildSortDefinition(t => t.ParentId, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.ParentId, definition.OrderByDescending));
                         break;
                     case StepField.ResultId:
-                        builders.Add(this.BuildSortDefinition(t => t.ResultId, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.ResultId, definition.OrderByDescending));
                         break;
                     case StepField.Path:
-                        builders.Add(this.BuildSortDefinition(t => t.Path, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.Path, definition.OrderByDescending));
                         break;
                     case StepField.PathIds:
-                        builders.Add(this.BuildSortDefinition(t => t.PathIds, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.PathIds, definition.OrderByDescending));
                         break;
                     case StepField.TotalTimeInSeconds:
-                        builders.Add(this.BuildSortDefinition(t => t.TotalTimeInSeconds, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.TotalTimeInSeconds, definition.OrderByDescending));
                         break;
 
                     case StepField.StartedAt:
-                        builders.Add(this.BuildSortDefinition(t => t.StartedAt, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.StartedAt, definition.OrderByDescending));
                         break;
 
                     case StepField.UpdatedAt:
-                        builders.Add(this.BuildSortDefinition(t => t.UpdatedAt, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.UpdatedAt, definition.OrderByDescending));
                         break;
                     case StepField.DataModel:
-                        builders.Add(this.BuildSortDefinition(t => t.DataModel, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<StepModel>(t => t.DataModel, definition.OrderByDescending));
                         break;
                     default:
                         continue;
@@ -489,35 +488,35 @@ namespace NationalInstruments.Skyline.TestMonitor
                 switch (definition?.Field)
                 {
                     case ResultField.Id:
-                        builders.Add(this.BuildSortDefinition(t => t.Id, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.Id, definition.OrderByDescending));
                         break;
                     case ResultField.StartedAt:
-                        builders.Add(this.BuildSortDefinition(t => t.StartedAt, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.StartedAt, definition.OrderByDescending));
                         break;
                     case ResultField.UpdatedAt:
-                        builders.Add(this.BuildSortDefinition(t => t.UpdatedAt, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.UpdatedAt, definition.OrderByDescending));
                         break;
                     case ResultField.ProgramName:
-                        builders.Add(this.BuildSortDefinition(t => t.ProgramName, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.ProgramName, definition.OrderByDescending));
                         break;
                     case ResultField.SystemId:
-                        builders.Add(this.BuildSortDefinition(t => t.SystemId, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.SystemId, definition.OrderByDescending));
                         break;
                     case ResultField.HostName:
-                        builders.Add(this.BuildSortDefinition(t => t.HostName, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.HostName, definition.OrderByDescending));
                         break;
                     case ResultField.Operator:
-                        builders.Add(this.BuildSortDefinition(t => t.Operator, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.Operator, definition.OrderByDescending));
                         break;
 
                     case ResultField.SerialNumber:
-                        builders.Add(this.BuildSortDefinition(t => t.SerialNumber, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.SerialNumber, definition.OrderByDescending));
                         break;
                     case ResultField.Product:
-                        builders.Add(this.BuildSortDefinition(t => t.Product, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.Product, definition.OrderByDescending));
                         break;
                     case ResultField.TotalTimeInSeconds:
-                        builders.Add(this.BuildSortDefinition(t => t.TotalTimeInSeconds, definition.OrderByDescending));
+                        builders.Add(this.BuildSortDefinition<ResultModel>(t => t.TotalTimeInSeconds, definition.OrderByDescending));
                         break;
                 }
             }

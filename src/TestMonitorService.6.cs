@@ -8,7 +8,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages;
 using NationalInstruments.Skyline.TestMonitor.Model;
-using NationalInstruments.Skyline.TestMonitor.MongoUtilities;
 using NationalInstruments.Skyline.SkylineMessageLibrary;
 
 namespace NationalInstruments.Skyline.TestMonitor
@@ -151,7 +150,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                     case QueryOperator.LessThan:
                         filter &= MongoDB.Driver.Builders<T>.Filter.Where(q => q.UpdatedAt.CompareTo(query.ComparisonValue) < 0);
                         break;
-                    case QueryOperator.GreaterThanOrEqal:
+                    case QueryOperator.GreaterThanOrEqual:
                         filter &= MongoDB.Driver.Builders<T>.Filter.Where(q => q.UpdatedAt.CompareTo(query.ComparisonValue) >= 0);
                         break;
                     case QueryOperator.LessThanOrEqual:

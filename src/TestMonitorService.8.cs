@@ -4,21 +4,9 @@ using System.Linq;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.Responses;
 using NationalInstruments.Skyline.SkylineMessageLibrary;
 using NationalInstruments.Skyline.SkylineUtilities;
-using NationalInstruments.Skyline.SkylineUtilities.Extensions;
-using NationalInstruments.Skyline.TestMonitor.Messages;
-using NationalInstruments.Skyline.TestMonitor.Messages.Functions;
-using NationalInstruments.Skyline.TestMonitor.Messages.Query;
-using NationalInstruments.Skyline.TestMonitor.Messages.StepTemplate;
-using NationalInstruments.Skyline.TestMonitor.Messages.StorageMessages.ResultMessages;
-using NationalInstruments.Skyline.TestMonitor.Messages.StorageMessages.StepMessages;
-using NationalInstruments.Skyline.TestMonitor.Messages.StorageMessages.StepTemplateMessages;
-using NationalInstruments.Skyline.TestMonitor.Messages.StorageMessages.StepMessages.StepTemplate;
 using NationalInstruments.Skyline.TestMonitor.Model;
-using NationalInstruments.Skyline.TestMonitor.Responses;
-using static NationalInstruments.Skyline.SkylineMessageLibrary.MessageObjects;
 
 namespace NationalInstruments.Skyline.TestMonitor
 {

@@ -12,10 +12,7 @@ namespace NationalInstruments.Skyline.TestMonitor
     using MongoDB.Bson.Serialization.Serializers;
     using MongoDB.Driver;
     using SkylineMessageLibrary.ConfigurationMessages;
-    using SkylineMessageLibrary.Logging;
-    using SkylineMessageLibrary.Logging.Messages;
     using SkylineMessageLibrary.TestMonitorMessages;
-    using SkylineMessageLibrary.Utilities;
     using SkylineUtilities;
     using MessageBus;
     using MessageBus.Interfaces;

@@ -223,7 +223,7 @@ namespace NationalInstruments.Skyline.TestMonitor.Model
         /// error is returned.
         /// </param>
         /// <returns>The test step response object.</returns>
-        public TestStepResponseObject ToTestStepResponseObject(List<StepField> excludeFields)
+        public TestStepResponseObject ToTestStepResponseObject(List<Http.StepField> excludeFields)
         {
             // Unlike the message-bus conversion, Data and Status may be null here and their
             // members come through as null.
