@@ -223,7 +223,5 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.SmtpMessages
         public static SmtpUpdateOrCreateAddressGroupRequest ToSmtpUpdateOrCreateAddressGroupRequest(this GenericMessage message) => message.To<SmtpUpdateOrCreateAddressGroupRequest>();
 
         public static SmtpSendEmailToAddressGroupRoutedMessage ToSmtpSendEmailToAddressGroupRoutedMessage(this GenericMessage message) => message.To<SmtpSendEmailToAddressGroupRoutedMessage>();
-
-        public static SmtpSendTemplatedEmailToAddressGroupsRoutedMessage ToSmtpSendTemplatedEmailToAddressGroupsRoutedMessage(this GenericMessage message) => message.To<SmtpSendTemplatedEmailToAddressGroupsRoutedMessage>();
     }
 }
