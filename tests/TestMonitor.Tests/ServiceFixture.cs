@@ -32,6 +32,7 @@ namespace TestMonitor.Tests
             ConfigDirectory = TempDirectory("config");
             MailDirectory = TempDirectory("mail");
             File.WriteAllText(Path.Combine(ConfigDirectory, "TestMonitor.json"), ConfigJson(Mongo.Port, "nitestmonitor"));
+            CopyPredefinedItems(ConfigDirectory);
             HttpUrl = $"http://localhost:{FreePort()}/";
             Environment.SetEnvironmentVariable("SKYLINE_CONFIG_DIR", ConfigDirectory);
             Environment.SetEnvironmentVariable("SKYLINE_HTTP_URL", HttpUrl);
@@ -85,6 +86,22 @@ namespace TestMonitor.Tests
             var path = Path.Combine(Path.GetTempPath(), "testmonitor-tests", name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        /// <summary>
+        /// Copies the predefined templates and address groups that ship in Config/.
+        /// </summary>
+        public static void CopyPredefinedItems(string configDirectory)
+        {
+            foreach (var folder in new[] { "TestMonitorEmailTemplates", "TestMonitorAddressGroups" })
+            {
+                var source = Path.Combine(RepositoryRoot, "Config", folder);
+                Directory.CreateDirectory(Path.Combine(configDirectory, folder));
+                foreach (var file in Directory.Exists(source) ? Directory.GetFiles(source) : new string[0])
+                {
+                    File.Copy(file, Path.Combine(configDirectory, folder, Path.GetFileName(file)));
+                }
+            }
         }
 
         public static int FreePort()
