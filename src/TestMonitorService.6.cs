@@ -27,8 +27,8 @@ namespace NationalInstruments.Skyline.TestMonitor
             {
                 if (status != null)
                 {
-                    // Handle Enum case.
-                    if (status.StatusType == StatusType.Enum && !string.IsNullOrEmpty(status.StatusName))
+                    // Handle Custom case: custom statuses differ only by name.
+                    if (status.StatusType == StatusType.Custom && !string.IsNullOrEmpty(status.StatusName))
                     {
                         var statusNameFilter = MongoDB.Driver.Builders<T>.Filter.Where(q => q.Status.StatusName.Equals(status.StatusName));
                         // Comparing against Empty tells whether this is the first status seen; the
