@@ -61,9 +61,9 @@ namespace NationalInstruments.Skyline.SmtpService
         private void Send(SmtpSendEmailToAddressGroupRoutedMessage message)
         {
             var template = message.Template;
-            if (template != null && template.Body == null && template.Subject == null && template.Id != null)
+            if (template != null && template.Body == null && template.Subject == null)
             {
-                _templates.TryGetValue(template.Id, out template);
+                template = template.Id != null && _templates.TryGetValue(template.Id, out var storedTemplate) ? storedTemplate : null;
             }
             if (template == null)
             {
