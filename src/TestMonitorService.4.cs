@@ -274,9 +274,9 @@ namespace NationalInstruments.Skyline.TestMonitor
         private Error UpdateAncestorTimestamps(StepModel targetStep)
         {
             string currentStepId = targetStep.ParentId;
-            // Starts with the target's own Id, so a step that turns out to be its own ancestor is
+            // Starts with the target's own StepId, so a step that turns out to be its own ancestor is
             // reported as a cycle instead of looping forever.
-            HashSet<string> idsTraversed = new HashSet<string> { targetStep.Id };
+            HashSet<string> idsTraversed = new HashSet<string> { targetStep.StepId };
             while (!currentStepId.IsNullOrEmpty() && !currentStepId.Equals(RootStepId))
             {
                 if (idsTraversed.Contains(currentStepId))
@@ -290,8 +290,9 @@ namespace NationalInstruments.Skyline.TestMonitor
 
                 string id = currentStepId;
                 // The loop variable is copied into a local before it is used in the filter lambda,
-                // so the expression captures this iteration's id.
-                var updateFilter = Builders<StepModel>.Filter.Where(r => r.Id.Equals(id));
+                // so the expression captures this iteration's id. Ancestors are looked up by the
+                // step's ResultId and the ancestor's StepId, the value ParentId holds.
+                var updateFilter = Builders<StepModel>.Filter.Where(r => r.ResultId.Equals(targetStep.ResultId) && r.StepId.Equals(id));
 
                 var updateStep = Builders<StepModel>.Update.Set(r => r.UpdatedAt, DateTime.UtcNow);
 

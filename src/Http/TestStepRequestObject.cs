@@ -139,6 +139,7 @@ namespace NationalInstruments.Skyline.TestMonitor.Http
             };
             DataModel = stepCreateRequest.DataModel;
             Name = stepCreateRequest.Name;
+            ParentId = stepCreateRequest.ParentId;
             ResultId = stepCreateRequest.ResultId;
             StartedAt = stepCreateRequest.StartedAt;
             Status = new StatusObject
