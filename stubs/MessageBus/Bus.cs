@@ -96,7 +96,6 @@ namespace NationalInstruments.Skyline.MessageBus
 
         internal MessageSubscriber()
         {
-            MessageService.Subscribers.Add(this);
         }
 
         public void RegisterCallback(Type messageType, Action<GenericMessage> callback)
@@ -108,7 +107,7 @@ namespace NationalInstruments.Skyline.MessageBus
 
         public void Dispose()
         {
-            MessageService.Subscribers.TryTake(this);
+            MessageService.Unsubscribe(this);
         }
     }
 
@@ -119,10 +118,26 @@ namespace NationalInstruments.Skyline.MessageBus
         /// </summary>
         private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(5);
 
-        internal static readonly SubscriberSet Subscribers = new SubscriberSet();
+        private static readonly List<MessageSubscriber> Subscribers = new List<MessageSubscriber>();
         private static readonly ConcurrentDictionary<string, TaskCompletionSource<GenericMessage>> PendingReplies = new ConcurrentDictionary<string, TaskCompletionSource<GenericMessage>>();
 
-        public MessageSubscriber CreateSubscriber() => new MessageSubscriber();
+        public MessageSubscriber CreateSubscriber()
+        {
+            var subscriber = new MessageSubscriber();
+            lock (Subscribers)
+            {
+                Subscribers.Add(subscriber);
+            }
+            return subscriber;
+        }
+
+        internal static void Unsubscribe(MessageSubscriber subscriber)
+        {
+            lock (Subscribers)
+            {
+                Subscribers.Remove(subscriber);
+            }
+        }
 
         /// <summary>
         /// Delivers the message to a subscriber of its type and waits for the reply; null when nobody answers.
@@ -173,7 +188,11 @@ namespace NationalInstruments.Skyline.MessageBus
         private static bool Deliver(BusMessage message, bool toAll)
         {
             var generic = GenericMessage.From(message, null);
-            var callbacks = Subscribers.Snapshot().Select(s => s.CallbackFor(generic.MessageType)).Where(c => c != null).ToList();
+            List<Action<GenericMessage>> callbacks;
+            lock (Subscribers)
+            {
+                callbacks = Subscribers.Select(s => s.CallbackFor(generic.MessageType)).Where(c => c != null).ToList();
+            }
             foreach (var callback in toAll ? callbacks : callbacks.Take(1))
             {
                 Task.Run(() =>
@@ -189,35 +208,6 @@ namespace NationalInstruments.Skyline.MessageBus
                 });
             }
             return callbacks.Count > 0;
-        }
-
-        internal class SubscriberSet
-        {
-            private readonly List<MessageSubscriber> _subscribers = new List<MessageSubscriber>();
-
-            public void Add(MessageSubscriber subscriber)
-            {
-                lock (_subscribers)
-                {
-                    _subscribers.Add(subscriber);
-                }
-            }
-
-            public void TryTake(MessageSubscriber subscriber)
-            {
-                lock (_subscribers)
-                {
-                    _subscribers.Remove(subscriber);
-                }
-            }
-
-            public List<MessageSubscriber> Snapshot()
-            {
-                lock (_subscribers)
-                {
-                    return _subscribers.ToList();
-                }
-            }
         }
     }
 }
