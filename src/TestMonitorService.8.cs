@@ -57,9 +57,9 @@ namespace NationalInstruments.Skyline.TestMonitor
 						// period instead of being retried on every wake.
 						_lastCleanupTime = DateTime.UtcNow;
 
-						// Only results still Running and not updated within the timeout match.
-						// With a 30-minute timeout, a result last updated 31 minutes ago is
-						// marked.
+						// Only results and steps still Running and not updated within the
+						// timeout match. With a 30-minute timeout, one last updated 31 minutes
+						// ago is marked.
 						var markResultsAsTimedOutFilter = Builders<ResultModel>.Filter.Where(r =>
 						r.Status.StatusType == SkylineMessageLibrary.TestMonitorMessages.StatusType.Running &&
 						r.UpdatedAt < DateTime.UtcNow.AddMinutes(-CleanupTimeoutMinutes));
@@ -81,7 +81,7 @@ namespace NationalInstruments.Skyline.TestMonitor
 
 						var markStepsAsTimedOutFilter = Builders<StepModel>.Filter.Where(r =>
 						r.Status.StatusType == SkylineMessageLibrary.TestMonitorMessages.StatusType.Running &&
-						r.UpdatedAt < DateTime.UtcNow.AddMilliseconds(-1 * CleanupIntervalMilliseconds));
+						r.UpdatedAt < DateTime.UtcNow.AddMinutes(-CleanupTimeoutMinutes));
 						var markStepsAsTimedOutUpdate = Builders<StepModel>.Update
 							.Set(r => r.Status.StatusType, SkylineMessageLibrary.TestMonitorMessages.StatusType.TimedOut)
 							.Set(r => r.Status.StatusName, "Timed Out")
@@ -91,7 +91,7 @@ namespace NationalInstruments.Skyline.TestMonitor
 
 						if (error != null)
 						{
-							TraceLogger.Error($"Database error while performing cleanup of stale test results.  Error Name: {error.Name}, Error Info: {error.Info}");
+							TraceLogger.Error($"Database error while performing cleanup of test steps which have timed out.  Error Name: {error.Name}, Error Info: {error.Info}");
 						}
 					}
 				}

@@ -39,7 +39,7 @@ namespace NationalInstruments.Skyline.TestMonitor
         /// </summary>
         private const int DefaultTake = 1000;
         /// <summary>
-        /// The cleanup thread wakes this often, but deletes only what has passed
+        /// The cleanup thread wakes this often, but marks only what has passed
         /// CleanupTimeoutMinutes, so this sets how late a cleanup can start, not how old data gets.
         /// </summary>
         private const int CleanupIntervalMilliseconds = 60000; // run the cleanup thread once each minute
