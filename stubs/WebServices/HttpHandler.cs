@@ -167,6 +167,8 @@ namespace NationalInstruments.Skyline.SkylineUtilities.WebServices
 
     public abstract class HttpHandler<T> : IDisposable where T : class
     {
+        private static readonly ErrorCode BadRequest = ErrorCode.Register("WebServices", "BadRequest", "The request is malformed: {0}");
+
         private readonly T _target;
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _basePath;
@@ -258,7 +260,7 @@ namespace NationalInstruments.Skyline.SkylineUtilities.WebServices
                 Console.Error.WriteLine($"HTTP {context.Request.HttpMethod} {context.Request.Url}: {cause}");
                 if (!request.Sent)
                 {
-                    var code = cause is JsonException || cause is FormatException ? ErrorCode.Register("WebServices", "BadRequest", "The request is malformed: {0}") : SkylineErrorCodes.InternalServiceError;
+                    var code = cause is JsonException || cause is FormatException ? BadRequest : SkylineErrorCodes.InternalServiceError;
                     request.SendResponse(new HttpResponse(new Error(code, cause.Message)));
                 }
             }
