@@ -91,6 +91,16 @@ namespace TestMonitor.Tests
             Assert.Contains("Exception while trying to load a predefined item: Newtonsoft.Json", host.Output);
         }
 
+        [Fact]
+        public void PredefinedTemplateTheEmailServiceHoldsIsNotCreatedAgain()
+        {
+            var loaded = _fixture.StartedAt.AddSeconds(7) - DateTime.UtcNow;
+            Thread.Sleep(loaded > TimeSpan.Zero ? loaded : TimeSpan.Zero);
+
+            var templates = _fixture.Bus.PublishSynchronousMessage(new SmtpGetTemplateListItemsRequest()).ToSmtpGetTemplateListItemsResponse().Templates;
+            Assert.Single(templates, t => t.Name == DefaultTemplateName);
+        }
+
         private async Task<JObject> CreateResult(string program)
         {
             var body = "{\"results\":[{\"programName\":\"" + program + "\",\"status\":{\"statusType\":\"PASSED\"},\"serialNumber\":\"sn\",\"properties\":{\"k\":\"v\"}}]}";

@@ -8,7 +8,9 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using MongoDB.Driver;
+using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
+using NationalInstruments.Skyline.SkylineMessageLibrary.SmtpMessages;
 using NationalInstruments.Skyline.SmtpService;
 using Xunit;
 
@@ -39,14 +41,22 @@ namespace TestMonitor.Tests
             Environment.SetEnvironmentVariable("SKYLINE_MAIL_DIR", MailDirectory);
 
             EmailService = new EmailServiceStandIn();
+            Bus = new MessageService();
+            // The e-mail service already holds the shipped templates, so the service's load must skip them.
+            foreach (var file in Directory.GetFiles(Path.Combine(ConfigDirectory, "TestMonitorEmailTemplates")))
+            {
+                Bus.PublishSynchronousMessage(new SmtpUpdateOrCreateTemplateRequest(JsonConvert.DeserializeObject<SmtpTemplateEntry>(File.ReadAllText(file))));
+            }
+            StartedAt = DateTime.UtcNow;
             _container = new CompositionContainer(new DirectoryCatalog(AppContext.BaseDirectory, "NationalInstruments.Skyline.TestMonitor.dll"));
             Service = Host.Program.Load(_container, "-tm", _shutdownEvent);
             Http = new HttpClient { BaseAddress = new Uri(HttpUrl) };
-            Bus = new MessageService();
             Database = new MongoClient($"mongodb://{User}:{Password}@localhost:{Mongo.Port}/nitestmonitor").GetDatabase("nitestmonitor");
         }
 
         public MongoStandIn Mongo { get; }
+
+        public DateTime StartedAt { get; }
 
         public string ConfigDirectory { get; }
 
