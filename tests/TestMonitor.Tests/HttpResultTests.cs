@@ -4,6 +4,8 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -65,7 +67,7 @@ namespace TestMonitor.Tests
         public async Task CreateResultsFillsNamesProductAndSummary()
         {
             var name = Guid.NewGuid().ToString();
-            var (status, body) = await Post("v1/results", "{\"results\": [" + Result(name, more: ", \"properties\": {\"nitmPartNumber\": \"PN-1\", \"x\": \"1\"}") + "," +
+            var (status, body) = await Post("v1/results", "{\"results\": [" + Result(name, more: ", \"properties\": {\"nitmPartNumber\": \"PN-1\", \"Fixture.Slot\": \"1\"}") + "," +
                 Result(name, more: ", \"product\": \"Given\", \"properties\": {\"nitmPartNumber\": \"PN-2\"}") + "]}");
 
             Assert.Equal(HttpStatusCode.Created, status);
@@ -73,11 +75,17 @@ namespace TestMonitor.Tests
             Assert.All(results, r => Assert.False(string.IsNullOrEmpty((string)r["id"])));
             Assert.Equal("Passed", (string)results[0]["status"]["statusName"]);
             Assert.Equal("PN-1", (string)results[0]["product"]);
-            Assert.Equal(new JObject { ["x"] = "1" }, results[0]["properties"]);
+            Assert.Equal(new JObject { ["Fixture.Slot"] = "1" }, results[0]["properties"]);
             Assert.Equal("Given", (string)results[1]["product"]);
             Assert.Equal("PN-2", (string)results[1]["properties"]["nitmPartNumber"]);
             Assert.All(((JObject)results[0]["statusTypeSummary"]).Properties(), p => Assert.Equal(0, (int)p.Value));
             Assert.Contains("PASSED", ((JObject)results[0]["statusTypeSummary"]).Properties().Select(p => p.Name));
+
+            // A '.' in a property key is stored as '\uff0e' and read back as '.'.
+            var stored = _fixture.Database.GetCollection<BsonDocument>("results").Find(new BsonDocument("_id", (string)results[0]["id"])).Single();
+            Assert.Equal("1", stored["Properties"]["Fixture\uff0eSlot"].AsString);
+            var read = await Post("v1/query-results", $"{{\"ids\": [\"{results[0]["id"]}\"]}}");
+            Assert.Equal(new JObject { ["Fixture.Slot"] = "1" }, read.Body["results"][0]["properties"]);
         }
 
         [Fact]
