@@ -73,9 +73,11 @@ namespace NationalInstruments.Skyline.SmtpService
 
             var group = message.AddressGroup ?? new SmtpAddressGroupEntry();
             var stored = group.Id != null && _addressGroups.TryGetValue(group.Id, out var storedGroup) ? storedGroup : new SmtpAddressGroupEntry();
-            var to = (group.ToAddresses ?? new List<string>()).Concat(stored.ToAddresses ?? new List<string>()).ToList();
-            var cc = (group.CcAddresses ?? new List<string>()).Concat(stored.CcAddresses ?? new List<string>()).ToList();
-            var bcc = (group.BccAddresses ?? new List<string>()).Concat(stored.BccAddresses ?? new List<string>()).ToList();
+            List<string> Both(Func<SmtpAddressGroupEntry, List<string>> addresses) =>
+                (addresses(group) ?? new List<string>()).Concat(addresses(stored) ?? new List<string>()).ToList();
+            var to = Both(g => g.ToAddresses);
+            var cc = Both(g => g.CcAddresses);
+            var bcc = Both(g => g.BccAddresses);
             if (to.Count + cc.Count + bcc.Count == 0)
             {
                 Console.Error.WriteLine($"E-mail not sent: no recipient for template {template.Name}.");
