@@ -24,7 +24,7 @@ namespace TestMonitor.Tests
         /// </summary>
         private (HostProcess, IMongoDatabase) Start(string database, int cleanupTimeoutMinutes)
         {
-            var db = new MongoClient($"mongodb://{ServiceFixture.User}:{ServiceFixture.Password}@localhost:{_mongo.Port}/{database}").GetDatabase(database);
+            var db = _mongo.Database(database);
             BsonDocument Doc(string id, int statusType, string statusName, double secondsAgo) => new BsonDocument
             {
                 { "_id", id },

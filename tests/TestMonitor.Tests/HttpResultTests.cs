@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -24,17 +23,7 @@ namespace TestMonitor.Tests
             _fixture = fixture;
         }
 
-        private async Task<(HttpStatusCode Status, JObject Body)> Send(HttpMethod method, string path, string json = null)
-        {
-            var request = new HttpRequestMessage(method, "nitestmonitor/" + path);
-            if (json != null)
-            {
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            }
-            var response = await _fixture.Http.SendAsync(request);
-            var text = await response.Content.ReadAsStringAsync();
-            return (response.StatusCode, text.Length == 0 ? null : JObject.Parse(text));
-        }
+        private Task<(HttpStatusCode Status, JObject Body)> Send(HttpMethod method, string path, string json = null) => _fixture.Send(method, "nitestmonitor/" + path, json);
 
         private Task<(HttpStatusCode Status, JObject Body)> Post(string path, string json) => Send(HttpMethod.Post, path, json);
 

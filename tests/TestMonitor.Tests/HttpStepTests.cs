@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -27,17 +26,7 @@ namespace TestMonitor.Tests
             _fixture = fixture;
         }
 
-        private async Task<(HttpStatusCode Status, JObject Body)> Send(HttpMethod method, string url, string json = null)
-        {
-            var request = new HttpRequestMessage(method, url);
-            if (json != null)
-            {
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            }
-            var response = await _fixture.Http.SendAsync(request);
-            var text = await response.Content.ReadAsStringAsync();
-            return (response.StatusCode, text.Length == 0 ? null : JObject.Parse(text));
-        }
+        private Task<(HttpStatusCode Status, JObject Body)> Send(HttpMethod method, string url, string json = null) => _fixture.Send(method, url, json);
 
         private async Task<string> NewResultWithTree()
         {

@@ -19,7 +19,7 @@ namespace TestMonitor.Tests
 
         private (HostProcess, IMongoDatabase) Start(string database, int version, string results, string steps)
         {
-            var db = new MongoClient($"mongodb://{ServiceFixture.User}:{ServiceFixture.Password}@localhost:{_mongo.Port}/{database}").GetDatabase(database);
+            var db = _mongo.Database(database);
             db.GetCollection<BsonDocument>("DataVersion").InsertOne(new BsonDocument { { "_id", "v" }, { "Timestamp", DateTime.UtcNow.AddDays(-1) }, { "Version", version } });
             db.GetCollection<BsonDocument>("results").InsertMany(BsonArray.Create(BsonDocument.Parse("{\"a\": " + results + "}")["a"]).Select(d => d.AsBsonDocument));
             db.GetCollection<BsonDocument>("steps").InsertMany(BsonArray.Create(BsonDocument.Parse("{\"a\": " + steps + "}")["a"]).Select(d => d.AsBsonDocument));

@@ -6,9 +6,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using MongoDB.Driver;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.SmtpMessages;
 using NationalInstruments.Skyline.SmtpService;
@@ -51,7 +54,7 @@ namespace TestMonitor.Tests
             _container = new CompositionContainer(new DirectoryCatalog(AppContext.BaseDirectory, "NationalInstruments.Skyline.TestMonitor.dll"));
             Service = Host.Program.Load(_container, "-tm", _shutdownEvent);
             Http = new HttpClient { BaseAddress = new Uri(HttpUrl) };
-            Database = new MongoClient($"mongodb://{User}:{Password}@localhost:{Mongo.Port}/nitestmonitor").GetDatabase("nitestmonitor");
+            Database = Mongo.Database("nitestmonitor");
         }
 
         public MongoStandIn Mongo { get; }
@@ -73,6 +76,21 @@ namespace TestMonitor.Tests
         public MessageService Bus { get; }
 
         public IMongoDatabase Database { get; }
+
+        /// <summary>
+        /// Sends a request to the web-server stand-in; the answer's status and JSON body (null when empty).
+        /// </summary>
+        public async Task<(HttpStatusCode Status, JObject Body)> Send(HttpMethod method, string url, string json = null)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+            var response = await Http.SendAsync(request);
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, text.Length == 0 ? null : JObject.Parse(text));
+        }
 
         public static string RepositoryRoot
         {
@@ -160,6 +178,9 @@ namespace TestMonitor.Tests
         }
 
         public int Port { get; }
+
+        public IMongoDatabase Database(string name) =>
+            new MongoClient($"mongodb://{ServiceFixture.User}:{ServiceFixture.Password}@localhost:{Port}/{name}").GetDatabase(name);
 
         public void Dispose()
         {
