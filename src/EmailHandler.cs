@@ -23,10 +23,9 @@ namespace NationalInstruments.Skyline.TestMonitor
         private WebServerLinkGenerator _linkGenerator;
 
         /// <summary>
-        /// The zone suffix is literal text, so every time is labelled CDT whatever its actual
-        /// offset.
+        /// Stored times are UTC, so the zone suffix is the literal text UTC.
         /// </summary>
-        private const string DateTimeFormat = "MMMM dd, yyyy hh:mm:ss tt CDT";
+        private const string DateTimeFormat = "MMMM dd, yyyy hh:mm:ss tt 'UTC'";
         /// <summary>
         /// Two decimals, so 12.3456 seconds renders as "12.35".
         /// </summary>
@@ -101,10 +100,8 @@ namespace NationalInstruments.Skyline.TestMonitor
             // it runs alongside them; it is awaited only here, where the field values need it.
             var fieldValues = GetFieldValuesForResult(queriedResult, await getWebServerUriTask);
 
-            // This check never fails, because the entry was just created. A template whose id
-            // lookup failed is still sent with a null id, and fieldValues may be null when the
-            // result was not found.
-            if (template != null)
+            // Nothing is sent when the template id lookup failed or the result was not found.
+            if (template.Id != null && fieldValues != null)
             {
                 _smtpService.SendEmailToAddressGroup(template, addressGroup, fieldValues);
             }

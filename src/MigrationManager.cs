@@ -288,10 +288,9 @@ namespace NationalInstruments.Skyline.TestMonitor
                 // update result status type summary
                 var resultUpdateFilter = Builders<BsonDocument>.Filter.Eq("_id", result.Id);
                 var resultUpdate = Builders<BsonDocument>.Update.Set(nameof(ResultModel.StatusTypeSummary), statusTypeSummary.ToStringKeyStatusTypeSummary());
-                // The update is started and not awaited, so the loop moves on before the write
-                // completes and any write failure is never observed here. The migration can return
-                // its version number while these writes are still pending.
-                _resultsCollection.UpdateOneAsync(resultUpdateFilter, resultUpdate);
+                // The write completes before the loop moves on, and a failure ends the migration
+                // before its version number is recorded.
+                _resultsCollection.UpdateOne(resultUpdateFilter, resultUpdate);
             }
         }
 
@@ -320,10 +319,9 @@ namespace NationalInstruments.Skyline.TestMonitor
                     var resultUpdate = Builders<BsonDocument>.Update
                         .Set(nameof(ResultModel.Product), result.Product)
                         .Set(nameof(ResultModel.Properties), result.Properties);
-                    // As with the status summary writes, this update is not awaited, so migration
-                    // four can report completion before every Product and Properties write has
-                    // landed.
-                    _resultsCollection.UpdateOneAsync(resultUpdateFilter, resultUpdate);
+                    // As with the status summary writes, each update completes before the next,
+                    // so migration four reports completion only after every write has landed.
+                    _resultsCollection.UpdateOne(resultUpdateFilter, resultUpdate);
                 }
             }
         }

@@ -129,34 +129,37 @@ namespace NationalInstruments.Skyline.TestMonitor
         /// </summary>
         public Error Find<T>(FilterDefinition<T> filter, out IEnumerable<T> models, out int totalCount, FluentFindOperation<T, T> additionalOps = null) where T : ITestDataObject
         {
-            // The error from building the query is not checked here; if it fails, findFluent is
-            // null and the next use of it throws instead of returning the error.
             Error error = GetFindFluentAndCount(filter, out IFindFluent<T, T> findFluent, out totalCount);
+            if (error != null)
+            {
+                models = null;
+                return error;
+            }
             if (additionalOps != null)
             {
                 findFluent = additionalOps(findFluent);
             }
-            // The result is lazy, so the query runs when the caller enumerates it, outside the
-            // error handling here, and runs again on each enumeration.
-            models = findFluent.ToEnumerable();
-
-            return null;
+            // The query runs here, inside the error handling, and its documents are read once
+            // into a list.
+            return HandleMongoOperation(new MongoOperation<IEnumerable<T>>(() => { return findFluent.ToList(); }), out models);
         }
 
         public Error FindAndProject<TDocument, TProjection>(FilterDefinition<TDocument> filter, ProjectionDefinition<TDocument, TProjection> projection, out IEnumerable<TProjection> models, out int totalCount, FluentFindOperation<TDocument, TProjection> additionalOps = null )
             where TDocument : ITestDataObject
         {
-            // As in Find, the count ignores projection and additionalOps, and a failed query
-            // leaves findFluent null for the Project call.
+            // As in Find, the count ignores projection and additionalOps.
             Error error = GetFindFluentAndCount(filter, out IFindFluent<TDocument, TDocument> findFluent, out totalCount);
+            if (error != null)
+            {
+                models = null;
+                return error;
+            }
             IFindFluent<TDocument, TProjection> projectFindFluent = findFluent.Project(projection);
             if (additionalOps != null)
             {
                 projectFindFluent = additionalOps(projectFindFluent);
             }
-            models = projectFindFluent.ToEnumerable();
-
-            return null;
+            return HandleMongoOperation(new MongoOperation<IEnumerable<TProjection>>(() => { return projectFindFluent.ToList(); }), out models);
         }
 
         public Error InsertOne<T>(T item) where T : ITestDataObject
@@ -347,9 +350,17 @@ namespace NationalInstruments.Skyline.TestMonitor
                 return error;
             }
 
-            // Count runs a separate query after Find and is not wrapped, so a failure here throws
-            // to the caller. The cast to int overflows for more than int.MaxValue matches.
-            totalCount = (int) findFluent.Count();
+            // Count runs a separate query after Find, with the same error handling. The cast to int
+            // overflows for more than int.MaxValue matches.
+            var countFluent = findFluent;
+            error = HandleMongoOperation(new MongoOperation<long>(() => { return countFluent.Count(); }), out long count);
+            if (error != null)
+            {
+                totalCount = 0;
+                findFluent = null;
+                return error;
+            }
+            totalCount = (int) count;
 
             return null;
         }

@@ -24,9 +24,8 @@ namespace NationalInstruments.Skyline.TestMonitor
 
         protected override bool CompareItems(SmtpTemplateEntry fileItem, SmtpTemplateListItem existingItem)
         {
-            // A template file with no Name throws here; this is caught as a general exception and
-            // ends the whole load, not just this file.
-            return fileItem.Name.Equals(existingItem.Name);
+            // A template file with no Name matches only an existing template with no Name.
+            return string.Equals(fileItem.Name, existingItem.Name);
         }
 
         protected override ResultTuple<string> CreateItem(SmtpTemplateEntry template)

@@ -101,7 +101,7 @@ namespace NationalInstruments.Skyline.TestMonitor
 		/// Invalid comparison operator.
 		/// </summary>
 		public static readonly ErrorCode InvalidComparisonOperatorError =
-			ErrorCode.Register(TestMonitorService.Name, TestMonitorService.Name, "Invalid comparison operator.");
+			ErrorCode.Register(TestMonitorService.Name, nameof(InvalidComparisonOperatorError), "Invalid comparison operator.");
 		/// <summary>
 		/// Skip parameter cannot be negative.
 		/// </summary>

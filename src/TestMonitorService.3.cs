@@ -92,6 +92,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                 // A status computed from the steps takes priority, and any status in the request
                 // is ignored. If that computation fails, the whole update is dropped before
                 // anything is written.
+                Status status = updateRequest.Status;
                 if (determineStatusFromSteps)
                 {
                     Status determinedStatus;
@@ -101,6 +102,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                         return determineStatusError;
                     }
                     updateDefinitions = updateDefinitions.Set(r => r.Status, determinedStatus);
+                    status = determinedStatus;
                 }
                 else if (updateRequest.Status != null)
                 {
@@ -137,10 +139,14 @@ namespace NationalInstruments.Skyline.TestMonitor
                 {
                     updateDefinitions = updateDefinitions.Set(r => r.TotalTimeInSeconds, updateRequest.TotalTimeInSeconds);
                 }
-                else if ((updateRequest.Status != null) && IsTerminal(updateRequest.Status.StatusType))
+                else if ((status != null) && IsTerminal(status.StatusType))
                 {
-                    updateDefinitions = updateDefinitions.Set(r => r.TotalTimeInSeconds,
-                        CalculateTotalTimeFromSteps(updateRequest.Id));
+                    Error totalTimeError = CalculateTotalTimeFromSteps(updateRequest.Id, out double totalTimeInSeconds);
+                    if (totalTimeError != null)
+                    {
+                        return totalTimeError;
+                    }
+                    updateDefinitions = updateDefinitions.Set(r => r.TotalTimeInSeconds, totalTimeInSeconds);
                 }
 
                 if (updateRequest.Keywords != null)

@@ -208,7 +208,7 @@ namespace NationalInstruments.Skyline.TestMonitor
         /// Queries all the steps matching with the query, returns some or all fields for each step as requested.
         /// </summary>
         /// <param name="query">The query for the steps, null if query all.</param>
-        /// <param name="fields">The fields needed to be returned, null if all fields are needed.</param>
+        /// <param name="fields">The fields to leave out of each step, null if all fields are needed.</param>
         /// <param name="skip">The number of steps that want to skip.</param>
         /// <param name="take">The number of steps that want to take.</param>
         /// <param name="stepModels">Returns queried of steps in the format specified</param>
@@ -320,10 +320,10 @@ namespace NationalInstruments.Skyline.TestMonitor
                 {
                     stepModels = new List<StepModel>();
                     long countLong;
-                    this._mongoHelper.Count(stepFilter, out countLong);
+                    Error countError = this._mongoHelper.Count(stepFilter, out countLong);
                     // The long count is cast to int, so a count above int.MaxValue would wrap.
                     totalCount = (int)countLong;
-                    return null;
+                    return countError;
                 }
                 // Any negative take falls back to DefaultTake, not to an unlimited read.
                 if (take < 0)

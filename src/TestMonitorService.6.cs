@@ -82,12 +82,12 @@ namespace NationalInstruments.Skyline.TestMonitor
                 if (take == 0)
                 {
                     model = new List<T>();
-                    _mongoHelper.Count(filter, out long count);
+                    Error countError = _mongoHelper.Count(filter, out long count);
                     // The count is narrowed to int; totals above int.MaxValue will not fit.
                     totalCount = (int)count;
                     // A zero take is a count-only request: the page is empty but the total still
                     // reflects every match of the filter.
-                    return null;
+                    return countError;
                 }
                 else if (take > 0)
                 {

@@ -195,8 +195,9 @@ namespace NationalInstruments.Skyline.TestMonitor
         /// Calculates the total time of the root-level steps of a test result.
         /// </summary>
         /// <param name="resultId">The identifier of the test result.</param>
-        /// <returns>The summed total time of the steps in seconds.</returns>
-        private double CalculateTotalTimeFromSteps(string resultId)
+        /// <param name="totalTimeInSeconds">The summed total time of the steps in seconds.</param>
+        /// <returns>An error if the steps could not be read, null if succeeded.</returns>
+        private Error CalculateTotalTimeFromSteps(string resultId, out double totalTimeInSeconds)
         {
             var filter = Builders<StepModel>.Filter.Where(s => s.ResultId.Equals(resultId));
             // Root-level means a step with no parent or whose parent is the root step id; nested
@@ -205,18 +206,27 @@ namespace NationalInstruments.Skyline.TestMonitor
 
             IEnumerable<StepModel> stepsModels;
             int count;
-            // The returned error is ignored here; the sum relies on stepsModels being usable after
-            // the call.
-            _mongoHelper.Find(filter, out stepsModels, out count);
+            // A failed read returns its error with a total of 0, and nothing is summed.
+            totalTimeInSeconds = 0;
+            Error error = _mongoHelper.Find(filter, out stepsModels, out count);
+            if (error != null)
+            {
+                return error;
+            }
 
             // An empty step set sums to 0, so the result's total time is written as 0 seconds.
-            return stepsModels.Sum(s => s.TotalTimeInSeconds);
+            totalTimeInSeconds = stepsModels.Sum(s => s.TotalTimeInSeconds);
+            return null;
 
         }
 
         private Error UpdateTotalTimeFromSteps(string resultId)
         {
-            var timeInSeconds = CalculateTotalTimeFromSteps(resultId);
+            var error = CalculateTotalTimeFromSteps(resultId, out double timeInSeconds);
+            if (error != null)
+            {
+                return error;
+            }
 
             var durationUpdateRequest = new ResultUpdateRequest
             {

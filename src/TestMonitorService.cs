@@ -330,16 +330,19 @@ namespace NationalInstruments.Skyline.TestMonitor
             var resultStatusTypeKeys = Builders<ResultModel>.IndexKeys.Ascending(r => r.Status.StatusType);
             _resultsCollection.Indexes.CreateOne(resultStatusTypeKeys);
 
-            // Started only once every earlier step has succeeded; Thread.Start throws if called a
-            // second time, so a second successful configuration fails here.
+            // Started only once every earlier step has succeeded; a later successful configuration
+            // leaves the running thread as it is.
             StartThreads();
             return null;
         }
 
         private void StartThreads()
         {
-            _cleanupThread.Start();
-            _threadsStarted = true;
+            if (!_threadsStarted)
+            {
+                _cleanupThread.Start();
+                _threadsStarted = true;
+            }
         }
 
         private void HandleCreateTestResults(GenericMessage message)

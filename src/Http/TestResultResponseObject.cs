@@ -127,7 +127,7 @@ namespace NationalInstruments.Skyline.TestMonitor.Http
             Status = new StatusObject();
             Status.StatusName = resultCreateRequest.Status?.StatusName;
             Status.StatusType = StatusObject.ToStatusTypeEnum(resultCreateRequest.Status?.StatusType);
-            StartedAt = resultCreateRequest.StartedAt;
+            StartedAt = resultCreateRequest.StartedAt == DateTime.MinValue ? (DateTime?) null : resultCreateRequest.StartedAt;
             ProgramName = resultCreateRequest.ProgramName;
             SystemId = resultCreateRequest.SystemId;
             HostName = resultCreateRequest.HostName;

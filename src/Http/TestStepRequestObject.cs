@@ -150,6 +150,7 @@ namespace NationalInstruments.Skyline.TestMonitor.Http
             StepId = stepCreateRequest.StepId;
             StepType = stepCreateRequest.StepType;
             TotalTimeInSeconds = stepCreateRequest.TotalTimeInSeconds;
+            Children = stepCreateRequest.Children?.Select(c => new TestStepRequestObject(c)).ToList();
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace TestMonitor.Tests
             Assert.Contains($"To: {program}@example.com", mail);
             Assert.Contains("From: testmonitor@localhost", mail);
             Assert.Contains($"Subject: {program}: Passed", mail);
-            var started = ((DateTime)result["startedAt"]).ToString("MMMM dd, yyyy hh:mm:ss tt CDT");
+            var started = ((DateTime)result["startedAt"]).ToString("MMMM dd, yyyy hh:mm:ss tt 'UTC'");
             foreach (var text in new[] { "Serial number: sn", "Started: " + started, "Total time: 0.00 s", "Result id: " + result["id"], "Results: " + _fixture.HttpUrl })
             {
                 Assert.Contains(text, mail);
@@ -61,15 +61,12 @@ namespace TestMonitor.Tests
         }
 
         [Fact]
-        public void SendResultEmailForAnUnknownResultSendsTheTemplateUnfilled()
+        public void SendResultEmailForAnUnknownResultSendsNothing()
         {
             var name = "mail-" + Guid.NewGuid().ToString("N");
             var template = Store(new SmtpTemplateEntry { Name = name, Subject = "unknown {{programName}}", Body = "at {{baseUri}}" });
 
-            var mail = Send(new TestMonitorSendResultEmailRoutedMessage { ResultId = "000000000000000000000000", TemplateId = template, ToAddresses = new List<string> { name + "@example.com" } }, name + "@example.com");
-
-            Assert.Contains("Subject: unknown {{programName}}", mail);
-            Assert.Contains("at {{baseUri}}", mail);
+            Assert.Throws<TimeoutException>(() => Send(new TestMonitorSendResultEmailRoutedMessage { ResultId = "000000000000000000000000", TemplateId = template, ToAddresses = new List<string> { name + "@example.com" } }, name + "@example.com"));
         }
 
         [Fact]

@@ -128,8 +128,10 @@ namespace TestMonitor.Tests
             var done = await Post("v1/update-results", $"{{\"results\": [{{\"id\": \"{ids[0]}\", \"status\": {{\"statusType\": \"DONE\"}}}}]}}");
             Assert.Equal(3.5, (double)done.Body["results"].Single()["totalTimeInSeconds"]);
 
+            Assert.Equal(HttpStatusCode.Created, (await Post("v1/steps", "{\"steps\": [" + Step("s4", "root", "PASSED", 1) + "]}")).Status);
             var determined = await Post("v1/update-results", $"{{\"determineStatusFromSteps\": true, \"results\": [{{\"id\": \"{ids[0]}\"}}, {{\"id\": \"{ids[1]}\"}}]}}");
             Assert.Equal("FAILED", (string)determined.Body["results"].Single()["status"]["statusType"]);
+            Assert.Equal(4.5, (double)determined.Body["results"].Single()["totalTimeInSeconds"]);
             Assert.Equal("TestMonitor.NoStepsAttached", (string)determined.Body["error"]["innerErrors"].Single()["name"]);
         }
 

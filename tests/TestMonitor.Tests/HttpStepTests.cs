@@ -74,7 +74,7 @@ namespace TestMonitor.Tests
             var resultId = await NewResultWithTree();
             var (status, body) = await Send(HttpMethod.Post, "nitestmonitor/v1/steps", "{\"steps\":[" +
                 "{\"name\":\"NoResult\",\"status\":{\"statusType\":\"PASSED\"}}," +
-                "{\"stepId\":\"x\",\"parentId\":\"nope\",\"resultId\":\"" + resultId + "\",\"name\":\"X\",\"status\":{\"statusType\":\"PASSED\"}}," +
+                "{\"stepId\":\"x\",\"parentId\":\"nope\",\"resultId\":\"" + resultId + "\",\"name\":\"X\",\"status\":{\"statusType\":\"PASSED\"},\"children\":[{\"stepId\":\"x1\"}]}," +
                 "{\"stepId\":\"c1\",\"resultId\":\"" + resultId + "\",\"name\":\"Dup\",\"status\":{\"statusType\":\"PASSED\"}}," +
                 "{\"stepId\":\"root\",\"resultId\":\"" + resultId + "\",\"name\":\"R\",\"status\":{\"statusType\":\"PASSED\"}}," +
                 "{\"stepId\":\"ok\",\"resultId\":\"" + resultId + "\",\"name\":\"Ok\",\"status\":{\"statusType\":\"PASSED\"}}]}");
@@ -83,6 +83,7 @@ namespace TestMonitor.Tests
             Assert.Equal("ok", Ids((JArray)body["steps"]));
             Assert.Equal("NoResult,X,Dup,R", string.Join(",", body["failed"].Select(f => (string)f["name"])));
             Assert.Equal("nope", (string)body["failed"][1]["parentId"]);
+            Assert.Equal("x1", (string)body["failed"][1]["children"].Single()["stepId"]);
             Assert.Equal("TestMonitor.OneOrMoreErrorsOccurred", (string)body["error"]["name"]);
             Assert.Equal("TestMonitor.InvalidResultId,TestMonitor.ParentIdDoesNotExist,TestMonitor.InvalidStepId,TestMonitor.InvalidStepId",
                 string.Join(",", body["error"]["innerErrors"].Select(e => (string)e["name"])));
