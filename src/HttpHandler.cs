@@ -37,7 +37,7 @@ namespace NationalInstruments.Skyline.TestMonitor
         {
             return new RootEndpointResponse
             {
-                Version = "18.5.0.55240",
+                Version = NationalInstruments.Internal.NIAssemblyInfo.FileVersion,
                 V1 = new V1Operations(
                     new Privileges(request.Data.Privileges)
                 )

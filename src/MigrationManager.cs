@@ -134,10 +134,10 @@ namespace NationalInstruments.Skyline.TestMonitor
         private int RunMigrationZero()
         {
             _traceLogger.Log(_migrationTracePoint, "Migrating to data model version 1...");
-            // Top-level steps have ParentId "root". With a null resultId the first pass matches
+            // Top-level steps have ParentId RootStepId. With a null resultId the first pass matches
             // root steps across every result, and deeper calls then narrow the search to one
             // result.
-            RecursivelyUpdateStepPaths(null, "root", "root", new List<string> { "root" });
+            RecursivelyUpdateStepPaths(null, TestMonitorService.RootStepId, TestMonitorService.RootStepId, new List<string> { TestMonitorService.RootStepId });
             _traceLogger.Log(_migrationTracePoint, "Done migrating to data model version 1.");
             return 1;
         }

@@ -126,9 +126,9 @@ namespace NationalInstruments.Skyline.TestMonitor.Model
             StepId = string.IsNullOrEmpty(stepId) ? Id : stepId;
             Name = name;
             StepType = stepType;
-            // An empty or null parent becomes the literal "root", so a top-level step always has a
+            // An empty or null parent becomes RootStepId, so a top-level step always has a
             // parent value to query on.
-            ParentId = string.IsNullOrEmpty(parentId) ? "root" : parentId;
+            ParentId = string.IsNullOrEmpty(parentId) ? TestMonitorService.RootStepId : parentId;
             ResultId = resultId;
             Path = path;
             // PathIds is not defaulted and may be null, unlike the result model's collections.
