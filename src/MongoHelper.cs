@@ -73,8 +73,7 @@ namespace NationalInstruments.Skyline.TestMonitor
 
         public bool IsObjectIdValid(string id)
         {
-            bool isValid = ObjectId.TryParse(id, out ObjectId objectId);
-            return isValid;
+            return ObjectId.TryParse(id, out ObjectId objectId);
         }
 
         /// <summary>
@@ -171,9 +170,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                 collection.InsertOne(item);
                 return null;
             });
-            Error error = HandleMongoOperation(action, out object unused);
-
-            return error;
+            return HandleMongoOperation(action, out object unused);
         }
 
         public Error InsertMany<T>(IEnumerable<T> items) where T : ITestDataObject
@@ -189,16 +186,13 @@ namespace NationalInstruments.Skyline.TestMonitor
                 collection.InsertMany(items, options);
                 return null;
             });
-            Error error = HandleMongoOperation(action, out object unused);
-
-            return error;
+            return HandleMongoOperation(action, out object unused);
         }
 
         public Error UpdateOne<T>(FilterDefinition<T> filter, UpdateDefinition<T> update, out UpdateResult result) where T : ITestDataObject
         {
             var collection = GetCollectionForDatabaseObjectType<T>();
-            Error error = HandleMongoOperation(new MongoOperation<UpdateResult>(() => { return collection.UpdateOne(filter, update); }), out result);
-            return error;
+            return HandleMongoOperation(new MongoOperation<UpdateResult>(() => { return collection.UpdateOne(filter, update); }), out result);
         }
 
         public Error Count<T>(FilterDefinition<T> filter, out long result) where T : ITestDataObject

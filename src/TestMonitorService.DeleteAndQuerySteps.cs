@@ -404,10 +404,7 @@ namespace NationalInstruments.Skyline.TestMonitor
 
             // One definition is added for each listed field, in list order. A field that appears
             // twice adds the same definition twice.
-            ProjectionDefinition<StepModel> projection = projectionBuilder
-                .Combine(builders);
-
-            return projection;
+            return projectionBuilder.Combine(builders);
         }
 
         private SortDefinition<StepModel> BuildStepSortDefinition(
@@ -468,9 +465,7 @@ namespace NationalInstruments.Skyline.TestMonitor
             }
 
             // If no entry mapped to a field, the combined sort has no keys.
-            var sort = sortDefinitionBuilder.Combine(builders.ToArray());
-
-            return sort;
+            return sortDefinitionBuilder.Combine(builders.ToArray());
         }
 
 
@@ -521,9 +516,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                 }
             }
 
-            var sort = sortDefinitionBuilder.Combine(builders.ToArray());
-
-            return sort;
+            return sortDefinitionBuilder.Combine(builders.ToArray());
         }
 
         #endregion

@@ -290,7 +290,7 @@ namespace NationalInstruments.Skyline.TestMonitor
             var error = _mongoHelper.Count(filter, countOptions, out countAllChildren);
             // If the count fails, this reflects whatever value the count call left behind. Check
             // the error first.
-            hasAnyChildren = (countAllChildren > 0 ? true : false);
+            hasAnyChildren = countAllChildren > 0;
             return error;
         }
 

@@ -199,7 +199,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                     // publish message containing updated result
                     PublishBroadcast(
                             new TestMonitorResultsUpdatedBroadcast(new List<ResultResponse>
-                                                                     {updatedResultModel?.ToResultResponse()}));
+                                                                     {updatedResultModel.ToResultResponse()}));
                 }
                 
                 return updateError;

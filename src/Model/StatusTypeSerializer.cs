@@ -28,8 +28,7 @@ namespace NationalInstruments.Skyline.TestMonitor.Model
 		{
 			// The key written here must match what FromStringKeyStatusType accepts, so values can
 			// be read back.
-			string stringKey = value.ToStringKeyStatusType();
-			context.Writer.WriteString(stringKey);
+			context.Writer.WriteString(value.ToStringKeyStatusType());
 		}
 	}
 }
