@@ -16,7 +16,7 @@ namespace NationalInstruments.Skyline.TestMonitor
     /// </summary>
     internal abstract class PredefinedItemLoader<TFileItem, TExistingItem> : IDisposable
     {
-        private readonly Timer _predefinedTemplateCreationTimer;
+        private readonly Timer _predefinedItemCreationTimer;
         private readonly string _itemDirectory;
         private readonly int _loadTimeoutSeconds;
         private bool _disposed;
@@ -30,9 +30,9 @@ namespace NationalInstruments.Skyline.TestMonitor
             TracePoint = tracePoint;
             // AutoReset is false so the load runs only once; the delay gives the mail service time
             // to come up before it is queried.
-            _predefinedTemplateCreationTimer = new Timer(TimeSpan.FromSeconds(_loadTimeoutSeconds).TotalMilliseconds) { AutoReset = false };
-            _predefinedTemplateCreationTimer.Elapsed += LoadTemplates;
-            _predefinedTemplateCreationTimer.Start();
+            _predefinedItemCreationTimer = new Timer(TimeSpan.FromSeconds(_loadTimeoutSeconds).TotalMilliseconds) { AutoReset = false };
+            _predefinedItemCreationTimer.Elapsed += LoadItems;
+            _predefinedItemCreationTimer.Start();
         }
 
         protected MessageService MessageService { get; private set; }
@@ -46,7 +46,7 @@ namespace NationalInstruments.Skyline.TestMonitor
         protected abstract ResultTuple<IEnumerable<TExistingItem>> PopulateExistingItems();
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Called from a timer, which swallows all exceptions anyway. This way, we can actually log the problem.")]
-        protected virtual void LoadTemplates(object sender, ElapsedEventArgs elapsedEventArgs)
+        protected virtual void LoadItems(object sender, ElapsedEventArgs elapsedEventArgs)
         {
             // If the existing items cannot be read, nothing is created, because every file would
             // otherwise look new.
@@ -61,17 +61,17 @@ namespace NationalInstruments.Skyline.TestMonitor
             {
                 // Only the top level of the folder is read, and every file in it is parsed as JSON
                 // whatever its extension.
-                foreach (var itemFiles in Directory.GetFiles(_itemDirectory))
+                foreach (var itemFile in Directory.GetFiles(_itemDirectory))
                 {
                     // Errors are handled per file so that one bad file does not stop the rest from
                     // loading.
                     try
                     {
-                        var fileItem = JsonConvert.DeserializeObject<TFileItem>(File.ReadAllText(itemFiles));
+                        var fileItem = JsonConvert.DeserializeObject<TFileItem>(File.ReadAllText(itemFile));
                         // An empty or whitespace-only file deserializes to null and is skipped.
                         if (fileItem == null)
                         {
-                            TraceLogger.Error($"Empty predefined item file {itemFiles}");
+                            TraceLogger.Error($"Empty predefined item file {itemFile}");
                             continue;
                         }
                         var error = CreateFileItemIfNecessary(fileItem, existingItemsResult.Result);
@@ -81,7 +81,7 @@ namespace NationalInstruments.Skyline.TestMonitor
                             continue;
                         }
 
-                        TraceLogger.Log(TracePoint, $"Loaded predefined item at: {itemFiles}");
+                        TraceLogger.Log(TracePoint, $"Loaded predefined item at: {itemFile}");
                     }
                     catch (Exception ex) when (ex is DirectoryNotFoundException || ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException || ex is JsonException)
                     {
@@ -126,7 +126,7 @@ namespace NationalInstruments.Skyline.TestMonitor
             {
                 if (!_disposed)
                 {
-                    _predefinedTemplateCreationTimer.Dispose();
+                    _predefinedItemCreationTimer.Dispose();
 
                     _disposed = true;
                 }
