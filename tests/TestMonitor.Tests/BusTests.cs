@@ -12,7 +12,7 @@ using Xunit;
 namespace TestMonitor.Tests
 {
     /// <summary>
-    /// Jobs 3-10 through the in-process bus: the service's answers and its broadcasts.
+    /// Result and step requests through the in-process bus: the service's answers and its broadcasts.
     /// </summary>
     [Collection("service")]
     public class BusTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace TestMonitor.Tests
 {
     /// <summary>
-    /// Result jobs over HTTP (root and ping, create, update, query and list, delete).
+    /// Result requests over HTTP (root and ping, create, update, query and list, delete).
     /// </summary>
     [Collection("service")]
     public class HttpResultTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace TestMonitor.Tests
 {
     /// <summary>
-    /// Jobs 7-10: create, update, list and query, delete steps over HTTP.
+    /// Step requests over HTTP: create, update, list and query, delete.
     /// </summary>
     [Collection("service")]
     public class HttpStepTests
